@@ -15,6 +15,9 @@ public class Plugin : BaseUnityPlugin
     internal static new ManualLogSource Log;
     internal static ConfigEntry<bool> AllowEverywhere;
     internal static ConfigEntry<string> Excluded;
+    internal static ConfigEntry<bool> ShowLoadingBar;
+    internal static InteriorSettings Interiors;
+    internal static LegacyExclusionMigration Migration;
 
     private void Awake()
     {
@@ -31,8 +34,42 @@ public class Plugin : BaseUnityPlugin
             "Comma-separated interior names that should never be picked, e.g. \"Mineshaft, Haunted Mansion\". " +
             "The names are printed in the log on every landing.");
 
+        ShowLoadingBar = Config.Bind(
+            "Loading Screen", "ShowLoadingBar", true,
+            "Shows a loading bar with the current stage while this client loads a moon.");
+
+        // Bind hands back the entry bound above, so the migration retires that same setting.
+        Migration = new LegacyExclusionMigration(Config);
+        Interiors = new InteriorSettings(Config, () => Excluded.Value, ConfigMenu.AddInterior);
+        ConfigMenu.Initialize(AllowEverywhere);
+        ConfigMenu.AddLoadingBar(ShowLoadingBar);
+        ConfigMenu.AddVanillaEntries(Interiors);
+        Migration.CompleteIfReady(false);
+
         // Applies every patch class in this assembly.
         new Harmony(MyPluginInfo.PLUGIN_GUID).PatchAll(typeof(Plugin).Assembly);
+        LoadingScreen.Initialize();
+    }
+
+    // The game calls these on the plugin's MonoBehaviour each frame and on exit.
+    private void Update() => LoadingScreen.Tick();
+
+    private void OnDestroy() => LoadingScreen.Shutdown();
+}
+
+/// <summary>
+/// Once the lobby has loaded, every installed interior is registered: each gets its own setting,
+/// and the retired list can leave the file.
+/// </summary>
+[HarmonyPatch(typeof(StartOfRound), "Start")]
+internal static class LobbyLoadedPatch
+{
+    [HarmonyPostfix]
+    private static void Postfix()
+    {
+        foreach (ExtendedDungeonFlow flow in PatchedContent.ExtendedDungeonFlows)
+            Plugin.Interiors.GetOrCreate(flow.DungeonFlow.name, flow.DungeonName);
+        Plugin.Migration.CompleteIfReady(true);
     }
 }
 
@@ -61,14 +98,15 @@ internal static class EqualWeightsPatch
             }
         }
 
-        // Apply the exclusion list, but never let it empty the pool.
+        // Apply the exclusion list and the per-interior settings, but never let them empty the pool.
         var excluded = new System.Collections.Generic.HashSet<string>(
             Plugin.Excluded.Value.Split(',').Select(s => s.Trim()).Where(s => s.Length > 0),
             StringComparer.OrdinalIgnoreCase);
         // Names are matched without regard to case, and entries that are blank after trimming are
         // dropped, so an empty setting excludes nothing.
-        var kept = __result.Where(r => !excluded.Contains(r.extendedDungeonFlow.DungeonName)).ToList();
-        // If every interior would be excluded, the unfiltered list stays, so the pick always has
+        var kept = __result.Where(r => !excluded.Contains(r.extendedDungeonFlow.DungeonName) &&
+            Plugin.Interiors.GetOrCreate(r.extendedDungeonFlow.DungeonFlow.name, r.extendedDungeonFlow.DungeonName).Value).ToList();
+        // If every interior would be dropped, the unfiltered list stays, so the pick always has
         // something to choose from.
         if (kept.Count > 0)
             __result = kept;

@@ -17,6 +17,16 @@ internal enum LoadingStage
     Failed,
 }
 
+/// <summary>The generator's stages, in the order they fill the bar.</summary>
+internal enum InteriorPhase
+{
+    Preparing,
+    MainPath,
+    Branches,
+    PlacingRooms,
+    PostProcessing,
+}
+
 /// <summary>Pure client state for a loading sequence; no game dependencies.</summary>
 internal sealed class LoadingProgress
 {
