@@ -22,20 +22,21 @@ using UnityEngine;
 internal sealed class Game : IDisposable
 {
     internal const string Scene = "Vow";
+    private const string CfgPath = "BepInEx/config/" + MyPluginInfo.PLUGIN_GUID + ".cfg";
     private readonly TextWriter console = Console.Out;
 
     internal Game(string cfg, params string[] interiors)
     {
         Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory().FullName);
         Directory.CreateDirectory("BepInEx/config");
-        if (cfg != null) File.WriteAllText("BepInEx/config/" + MyPluginInfo.PLUGIN_GUID + ".cfg", cfg);
+        if (cfg != null) File.WriteAllText(CfgPath, cfg);
         Console.SetOut(Log);
         Level = Program.Install(Scene, interiors);
         Program.Load();
         Round = Program.Lobby(Scene);
     }
 
-    internal string Cfg => File.ReadAllText("BepInEx/config/" + MyPluginInfo.PLUGIN_GUID + ".cfg");
+    internal string Cfg => File.ReadAllText(CfgPath);
     internal StringWriter Log { get; } = new();
     internal ExtendedLevel Level { get; }
     internal StartOfRound Round { get; }
