@@ -12,7 +12,7 @@ namespace EqualInteriors;
 [BepInDependency("imabatby.lethallevelloader", BepInDependency.DependencyFlags.HardDependency)]
 public class Plugin : BaseUnityPlugin
 {
-    internal static new ManualLogSource Log;
+    internal static ManualLogSource Log;
     internal static ConfigEntry<bool> AllowEverywhere;
     internal static ConfigEntry<string> Excluded;
     internal static ConfigEntry<bool> ShowLoadingBar;
